@@ -1,0 +1,11 @@
+namespace MdxScene.Cameras
+{
+    /// <summary>
+    /// Handedness of the camera's view and projection matrices.
+    /// </summary>
+    public enum CameraCoordinateSystem
+    {
+        LeftHanded,
+        RightHanded
+    }
+}

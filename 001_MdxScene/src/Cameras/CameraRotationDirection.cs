@@ -1,0 +1,8 @@
+namespace MdxScene.Cameras
+{
+    public enum CameraRotationDirection
+    {
+        Clockwise,
+        CounterClockwise
+    }
+}
