@@ -60,7 +60,7 @@ namespace MdxWpfInteroperability {
         }
         /// <summary>
         /// Releases the device and creates it anew. If that fails too, the host stays without a
-        /// device until the region's size changes or the control is loaded again. ex is null when
+        /// device until the control is loaded again. ex is null when
         /// the device is recreated for a new region size, which Direct3D treats like a lost device.
         /// Always called on the UI thread.
         /// </summary>
@@ -102,18 +102,16 @@ namespace MdxWpfInteroperability {
                 };
                 // The render thread is not the thread that creates the device, and WPF's own math
                 // needs double precision kept.
-                Device device = new Device(0, DeviceType.Hardware, null == window ? IntPtr.Zero : window.Handle,
+                D3dDevice = new Device(0, DeviceType.Hardware, null == window ? IntPtr.Zero : window.Handle,
                     CreateFlags.SoftwareVertexProcessing | CreateFlags.MultiThreaded | CreateFlags.FpuPreserve, presentParameters);
+                D3dSurfaceWidth = width;
+                D3dSurfaceHeight = height;
 
-                using (Surface backBuffer = device.GetBackBuffer(0, 0, BackBufferType.Mono)) {
+                using (Surface backBuffer = D3dDevice.GetBackBuffer(0, 0, BackBufferType.Mono)) {
                     _d3dImage.Lock();
                     _d3dImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, backBuffer.UnmanagedComPointer);
                     _d3dImage.Unlock();
                 }
-
-                D3dSurfaceWidth = width;
-                D3dSurfaceHeight = height;
-                D3dDevice = device;
             }
         }
         private void ReleaseD3dDevice() {
