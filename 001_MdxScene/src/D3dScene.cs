@@ -52,7 +52,7 @@ namespace MdxScene
             d3dDevice.RenderState.Lighting = this.Lights.Count > 0;
             // Culls the winding that faces away for the camera's handedness. Changing the
             // handedness without changing this would hide front faces.
-            d3dDevice.RenderState.CullMode = (Camera.CoordinateSystem == CameraCoordinateSystem.LeftHanded) ? Cull.Clockwise : Cull.CounterClockwise;
+            d3dDevice.RenderState.CullMode = (Camera.CoordinateSystem == CameraCoordinateSystem.LeftHanded) ? Cull.CounterClockwise : Cull.Clockwise;
             d3dDevice.RenderState.NormalizeNormals = true;
             d3dDevice.RenderState.DiffuseMaterialSource = ColorSource.Material;
 

@@ -1,5 +1,6 @@
 using System;
 using MdxScene.Cameras;
+using MdxScene.Shapes;
 using Microsoft.DirectX;
 using Xunit;
 
@@ -132,7 +133,32 @@ namespace MdxScene.Tests
 
             D3dPerspectiveOffCenterCamera perspectiveOffCenter = new D3dPerspectiveOffCenterCamera { Left = 0, Right = 1 };
             perspectiveOffCenter.Zoom(2, 2);
-            Assert.Equal(new[] { -0.5f, 1.5f, 1f, -1f }, new[] { perspectiveOffCenter.Left, perspectiveOffCenter.Right, perspectiveOffCenter.Bottom, perspectiveOffCenter.Top });
+            Assert.Equal(new[] { -0.5f, 1.5f, -1f, 1f }, new[] { perspectiveOffCenter.Left, perspectiveOffCenter.Right, perspectiveOffCenter.Bottom, perspectiveOffCenter.Top });
+        }
+
+        [Fact]
+        public void TheDefaultOffCenterPerspectiveCameraShowsWorldUpAboveTheCentre()
+        {
+            D3dPerspectiveOffCenterCamera camera = new D3dPerspectiveOffCenterCamera();
+            Vector3 up = new Vector3(0, 100, 0);
+
+            up.TransformCoordinate(camera.ViewMatrix * camera.ProjectionMatrix);
+
+            Assert.Equal(0.2f, up.Y, 0.001f);
+        }
+
+        [Fact]
+        public void AnOffCenterOrthographicCameraMovesOnlyByTheOffset()
+        {
+            D3dOrthoOffCenterCamera camera = new D3dOrthoOffCenterCamera { Left = 0, Right = 1000, Bottom = 0, Top = 1000 };
+            camera.RelativeXyMove(0, 0);
+            AssertPosition(0, 0, 1000, camera);
+            AssertTarget(0, 0, 0, camera);
+
+            D3dScene scene = new D3dScene { Camera = camera };
+            scene.Shapes.Add(new D3dBox { TranslationX = 3000 });
+            scene.AdjustCameraView();
+            Assert.False(camera.GetShapeProjectionBoundingBox(scene.Shapes[0]).IsOutOfBoundingBox(-1, -1, 0, 1, 1, 1));
         }
 
         [Fact]

@@ -43,13 +43,13 @@ namespace MdxScene.Tests
 
             scene.Render(device);
             Assert.False(device.RenderState.Lighting);
-            Assert.Equal(Cull.CounterClockwise, device.RenderState.CullMode);
+            Assert.Equal(Cull.Clockwise, device.RenderState.CullMode);
 
             scene.Camera.CoordinateSystem = CameraCoordinateSystem.LeftHanded;
             scene.Lights.Add(new D3dDirectionalLight { Enabled = false });
             scene.Render(device);
             Assert.True(device.RenderState.Lighting);
-            Assert.Equal(Cull.Clockwise, device.RenderState.CullMode);
+            Assert.Equal(Cull.CounterClockwise, device.RenderState.CullMode);
             Assert.False(device.Lights[0].Enabled);
         }
 

@@ -16,7 +16,7 @@ namespace MdxScene.Cameras
         {
             Microsoft.DirectX.Vector3 moveDistance = new Microsoft.DirectX.Vector3(relativeDistanceX, relativeDistanceY, 0f);
             Microsoft.DirectX.Matrix projectionMatrix = Microsoft.DirectX.Matrix.Invert(ProjectionMatrix);
-            moveDistance.TransformCoordinate(projectionMatrix);
+            moveDistance.TransformNormal(projectionMatrix);
 
             Microsoft.DirectX.Vector3 xAxisDirection = GetRelativeXAxisDirection();
             xAxisDirection.Multiply(moveDistance.X);

@@ -23,8 +23,8 @@ namespace MdxScene.Cameras
         {
             this.Left = -0.5f;
             this.Right = 0.5f;
-            this.Bottom = +0.5f;
-            this.Top = -0.5f;
+            this.Bottom = -0.5f;
+            this.Top = 0.5f;
         }
 
         #endregion
@@ -64,8 +64,8 @@ namespace MdxScene.Cameras
             // half-width 0.5 → 1, so the new bounds are -1 and 1.
             float oldWidth = 0.5f * (this.Right - this.Left);
             // The sign is kept: if Top is below Bottom, the half-height is negative and the new
-            // bounds keep that orientation. With the defaults and factor 2, Bottom goes 0.5 → 1
-            // and Top goes -0.5 → -1.
+            // bounds keep that orientation. With the defaults and factor 2, Bottom goes -0.5 → -1
+            // and Top goes 0.5 → 1.
             float oldHeight = 0.5f * (this.Top - this.Bottom);
             // A factor above 1 widens the frustum (zooms out) and below 1 narrows it. Zero
             // collapses it to a point.

@@ -691,13 +691,13 @@ namespace MdxScene.Controls {
 
                 if (value != _currentMouseOverShape) {
 
-                    // The old shape is captured now. NewShape reads the field later, when the
-                    // posted call runs, so it holds whatever value is current at that moment.
+                    // Both shapes are captured now, so each posted event tells of the change that
+                    // raised it, whatever the field holds when the posted call runs.
                     D3dShape oldValue = _currentMouseOverShape;
                     _currentMouseOverShape = value;
                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(() => {
 
-                        MouseOverShapeChangedRoutedEventArgs arg = new MouseOverShapeChangedRoutedEventArgs(MouseOverShapeChangedEvent) { OldShape = oldValue, NewShape = _currentMouseOverShape };
+                        MouseOverShapeChangedRoutedEventArgs arg = new MouseOverShapeChangedRoutedEventArgs(MouseOverShapeChangedEvent) { OldShape = oldValue, NewShape = value };
                         base.RaiseEvent(arg);
                     }));
                 }
