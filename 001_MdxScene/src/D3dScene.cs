@@ -153,11 +153,17 @@ namespace MdxScene
 
             List<IntersectResult> res = new List<IntersectResult>();
 
-            // Shapes add to the shared list from several threads at once, and the order of the
-            // results is not deterministic.
-            Parallel.ForEach(Shapes, (shape) =>
+            // Shapes are hit-tested on several threads at once, each into a list of its own that is
+            // then added to the shared one under its lock, so the order of the results is not
+            // deterministic. Null entries are skipped, as rendering skips them.
+            Parallel.ForEach(Shapes.Where((s) => null != s), (shape) =>
             {
-                shape.AddRayIntersections(nearPlanePoint, rayDirection, res);
+                List<IntersectResult> shapeResults = new List<IntersectResult>();
+                shape.AddRayIntersections(nearPlanePoint, rayDirection, shapeResults);
+                lock (res)
+                {
+                    res.AddRange(shapeResults);
+                }
             });
 
             return res;
@@ -175,11 +181,11 @@ namespace MdxScene
         }
 
         /// <summary>
-        /// Only visible shapes are considered when fitting the view.
+        /// Only visible shapes are considered when fitting the view; null entries are skipped.
         /// </summary>
         public void AdjustCameraView(bool keepAspectRatio = true)
         {
-            Camera.AdjustView(Shapes.Where((s) => s.IsVisible), keepAspectRatio);
+            Camera.AdjustView(Shapes.Where((s) => null != s && s.IsVisible), keepAspectRatio);
         }
 
         public D3dCamera Camera

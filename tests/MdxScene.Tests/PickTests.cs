@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using MdxScene.Shapes;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
@@ -48,6 +49,17 @@ namespace MdxScene.Tests
             composed.IsHitTestVisible = false;
             Assert.Null(scene.Pick(device, CenterX, CenterY));
             Assert.Empty(scene.LastPickIntersections);
+        }
+
+        [Fact]
+        public void PointIntersectionsKeepTheResultsOfEveryShapeWhenShapesAddThemAtOnce()
+        {
+            Device device = TestScene.CreateDevice();
+            D3dScene scene = new D3dScene();
+            Barrier start = new Barrier(2);
+            scene.Shapes.AddRange(new[] { new UnlockedHitsShape(start), new UnlockedHitsShape(start) });
+
+            Assert.Equal(2 * UnlockedHitsShape.HitCount, scene.GetPointIntersections(device, CenterX, CenterY).Count);
         }
 
         [Fact]

@@ -37,4 +37,29 @@ namespace MdxScene.Tests
             base.Draw(d3dDevice);
         }
     }
+
+    /// <summary>
+    /// A shape of a user's own that adds its results to the list it is given without a lock. It
+    /// waits for the other shape of its barrier first, so that both add at the same time.
+    /// </summary>
+    internal class UnlockedHitsShape : D3dShape
+    {
+        public const int HitCount = 1000000;
+        private readonly Barrier _start;
+
+        public UnlockedHitsShape(Barrier start)
+        {
+            _start = start;
+        }
+
+        public override void AddRayIntersections(Vector3 rayOrigin, Vector3 rayDirection, System.Collections.Generic.List<IntersectResult> targetIntersectionsList)
+        {
+            IntersectResult result = new IntersectResult { Shape = this };
+            _start.SignalAndWait(5000);
+            for (int i = 0; i < HitCount; ++i)
+            {
+                targetIntersectionsList.Add(result);
+            }
+        }
+    }
 }

@@ -70,7 +70,8 @@ namespace MdxScene.Cameras
         /// <param name="fovY">The vertical field of view.</param>
         public override void GetFov(out float fovX, out float fovY)
         {
-            fovX = this.FieldOfViewY * this.AspectRatio;
+            // The aspect ratio scales the tangent of the half angle, not the angle.
+            fovX = (float)(Math.Atan(Math.Tan(this.FieldOfViewY / 2) * this.AspectRatio) * 2);
             fovY = this.FieldOfViewY;
         }
 

@@ -102,8 +102,8 @@ namespace MdxScene.Shapes
 
         /// <summary>
         /// The ray is in world space and distances are in units of its direction's length. A shape
-        /// that is hit adds one IntersectResult; the list may be filled from several threads at
-        /// once, so it is locked while adding.
+        /// that is hit adds one IntersectResult. D3dScene gives each of its shapes a list of its
+        /// own, so a shape adds without a lock.
         /// </summary>
         public virtual void AddRayIntersections(Vector3 rayOrigin, Vector3 rayDirection, List<IntersectResult> targetIntersectionsList)
         {

@@ -74,10 +74,7 @@ namespace MdxScene.Shapes
 
             if (result.TriangleIntersections.Any())
             {
-                lock (targetIntersectionsList)
-                {
-                    targetIntersectionsList.Add(result);
-                }
+                targetIntersectionsList.Add(result);
             }
         }
 
