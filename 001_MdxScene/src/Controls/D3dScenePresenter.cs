@@ -464,7 +464,9 @@ namespace MdxScene.Controls {
             // The render thread starts lazily, on the first invalidation that has a scene. With no
             // scene, nothing is started and nothing is signalled.
             if (null == _renderSceneThread) {
-                StartRenderSceneThread();
+                lock (_renderSceneEvent) {
+                    StartRenderSceneThread();
+                }
             }
 
             // The event is an AutoResetEvent, so several Set calls made before the render thread
@@ -507,13 +509,14 @@ namespace MdxScene.Controls {
                 _pendingActions.Clear();
             }
 
+            bool isSceneLocked = false;
             try {
 
                 // BeginDrawing comes before the scene lock is taken, and EndDrawing comes after it
-                // is released in the finally block. That keeps the drawing calls and the scene
-                // lock nested the same way on every path.
+                // is released in the finally block. Both are released only when the lock was
+                // taken, which is only after BeginDrawing returned.
                 BeginDrawing();
-                Monitor.Enter(_sceneUpdateLocker);
+                Monitor.Enter(_sceneUpdateLocker, ref isSceneLocked);
                 // Actions run in the order they were queued. A batch of mouse moves therefore adds
                 // up to one frame's worth of camera change.
                 currentPendingActions.ForEach((a) => { a.Invoke(); });
@@ -523,10 +526,16 @@ namespace MdxScene.Controls {
                     InvalidateCurrentMouseOverShape();
                 }
 
-            } catch { } finally {
+            } catch (Exception ex) {
+                // A failed frame reaches the device failure handling on the UI thread, as a
+                // failed present does.
+                Dispatcher.BeginInvoke(new Action(() => OnD3dDeviceFailure(ex)));
+            } finally {
 
-                Monitor.Exit(_sceneUpdateLocker);
-                EndDrawing();
+                if (isSceneLocked) {
+                    Monitor.Exit(_sceneUpdateLocker);
+                    EndDrawing();
+                }
             }
         }
         private void StartRenderSceneThread() {
@@ -618,7 +627,9 @@ namespace MdxScene.Controls {
             if (null == CurrentScene) return;
 
             if (null == _pickThread) {
-                StartPickThread();
+                lock (_pickEvent) {
+                    StartPickThread();
+                }
             }
 
             _pickEvent.Set();
@@ -652,6 +663,11 @@ namespace MdxScene.Controls {
             // CurrentScene is what all other code uses. It is copied from the dependency property
             // so that background threads never call GetValue.
             c.CurrentScene = c.Scene;
+
+            // Before loading, OnLoaded triggers the first render.
+            if (c.IsLoaded) {
+                c.InvalidateScene();
+            }
         }
 
         protected D3dScene CurrentScene { get; private set; }
@@ -793,9 +809,10 @@ namespace MdxScene.Controls {
             D3dScenePresenter c = sender as D3dScenePresenter;
             if (null == c) return;
 
-            float scalingFactor = 1;
-            // The parameter is parsed as text using the current culture.
-            float.TryParse(e.Parameter.ToString(), out scalingFactor);
+            float scalingFactor;
+            // The parameter is parsed as text using the current culture. Without a parameter, or
+            // with one that is no number, the factor stays 1.
+            if (!float.TryParse(Convert.ToString(e.Parameter), out scalingFactor)) scalingFactor = 1;
 
             c.HorizontalZoom(scalingFactor);
         }
@@ -822,8 +839,8 @@ namespace MdxScene.Controls {
             D3dScenePresenter c = sender as D3dScenePresenter;
             if (null == c) return;
 
-            float scalingFactor = 1;
-            float.TryParse(e.Parameter.ToString(), out scalingFactor);
+            float scalingFactor;
+            if (!float.TryParse(Convert.ToString(e.Parameter), out scalingFactor)) scalingFactor = 1;
 
             c.VerticalZoom(scalingFactor);
         }
@@ -850,8 +867,8 @@ namespace MdxScene.Controls {
             D3dScenePresenter c = sender as D3dScenePresenter;
             if (null == c) return;
 
-            float scalingFactor = 1;
-            float.TryParse(e.Parameter.ToString(), out scalingFactor);
+            float scalingFactor;
+            if (!float.TryParse(Convert.ToString(e.Parameter), out scalingFactor)) scalingFactor = 1;
 
             c.UniformZoom(scalingFactor);
         }
@@ -879,7 +896,7 @@ namespace MdxScene.Controls {
             if (null == c) return;
 
             float relativeDelta = 0;
-            float.TryParse(e.Parameter.ToString(), out relativeDelta);
+            float.TryParse(Convert.ToString(e.Parameter), out relativeDelta);
 
             c.HorizontalMove(relativeDelta);
         }
@@ -907,7 +924,7 @@ namespace MdxScene.Controls {
             if (null == c) return;
 
             float relativeDelta = 0;
-            float.TryParse(e.Parameter.ToString(), out relativeDelta);
+            float.TryParse(Convert.ToString(e.Parameter), out relativeDelta);
 
             c.VerticalMove(relativeDelta);
         }
@@ -935,7 +952,7 @@ namespace MdxScene.Controls {
             if (null == c) return;
 
             float relativeDelta = 0;
-            float.TryParse(e.Parameter.ToString(), out relativeDelta);
+            float.TryParse(Convert.ToString(e.Parameter), out relativeDelta);
 
             c.MoveAtLookDirection(relativeDelta);
         }
@@ -963,7 +980,7 @@ namespace MdxScene.Controls {
             if (null == c) return;
 
             float radians = 0;
-            float.TryParse(e.Parameter.ToString(), out radians);
+            float.TryParse(Convert.ToString(e.Parameter), out radians);
 
             c.RotateCameraAroundXAxis(radians);
         }
@@ -991,7 +1008,7 @@ namespace MdxScene.Controls {
             if (null == c) return;
 
             float radians = 0;
-            float.TryParse(e.Parameter.ToString(), out radians);
+            float.TryParse(Convert.ToString(e.Parameter), out radians);
 
             c.RotateCameraAroundYAxis(radians);
         }
@@ -1019,7 +1036,7 @@ namespace MdxScene.Controls {
             if (null == c) return;
 
             float radians = 0;
-            float.TryParse(e.Parameter.ToString(), out radians);
+            float.TryParse(Convert.ToString(e.Parameter), out radians);
 
             c.RotateCameraAroundZAxis(radians);
         }
@@ -1047,7 +1064,7 @@ namespace MdxScene.Controls {
             if (null == c) return;
 
             float radians = 0;
-            float.TryParse(e.Parameter.ToString(), out radians);
+            float.TryParse(Convert.ToString(e.Parameter), out radians);
 
             c.RotateTargetAroundXAxis(radians);
         }
@@ -1075,7 +1092,7 @@ namespace MdxScene.Controls {
             if (null == c) return;
 
             float radians = 0;
-            float.TryParse(e.Parameter.ToString(), out radians);
+            float.TryParse(Convert.ToString(e.Parameter), out radians);
 
             c.RotateTargetAroundYAxis(radians);
         }
@@ -1103,7 +1120,7 @@ namespace MdxScene.Controls {
             if (null == c) return;
 
             float radians = 0;
-            float.TryParse(e.Parameter.ToString(), out radians);
+            float.TryParse(Convert.ToString(e.Parameter), out radians);
 
             c.RotateTargetAroundZAxis(radians);
         }
