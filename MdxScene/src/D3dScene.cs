@@ -68,9 +68,9 @@ namespace MdxScene
         {
             // Disables every device light slot first, so that lights left from an earlier frame or
             // removed from the list stay off.
-            for (int doIndex = 0, doCount = d3dDevice.Lights.Count; doIndex < doCount; ++doIndex)
+            for (int slotIndex = 0, slotCount = d3dDevice.Lights.Count; slotIndex < slotCount; ++slotIndex)
             {
-                d3dDevice.Lights[doIndex].Enabled = false;
+                d3dDevice.Lights[slotIndex].Enabled = false;
             }
 
             // Indexes are packed from zero over the enabled lights only. A light's Index changes
@@ -146,10 +146,10 @@ namespace MdxScene
         public List<IntersectResult> GetPointIntersections(Device d3dDevice, float surfaceX, float surfaceY)
         {
             Vector3 nearPlanePoint = new Vector3(surfaceX, surfaceY, 0.0f);
-            Vector3 firstPlanePoint = new Vector3(surfaceX, surfaceY, 1.0f);
+            Vector3 farPlanePoint = new Vector3(surfaceX, surfaceY, 1.0f);
             nearPlanePoint.Unproject(d3dDevice.Viewport, d3dDevice.Transform.Projection, d3dDevice.Transform.View, Matrix.Identity);
-            firstPlanePoint.Unproject(d3dDevice.Viewport, d3dDevice.Transform.Projection, d3dDevice.Transform.View, Matrix.Identity);
-            Vector3 rayDirection = Vector3.Subtract(firstPlanePoint, nearPlanePoint);
+            farPlanePoint.Unproject(d3dDevice.Viewport, d3dDevice.Transform.Projection, d3dDevice.Transform.View, Matrix.Identity);
+            Vector3 rayDirection = Vector3.Subtract(farPlanePoint, nearPlanePoint);
 
             List<IntersectResult> res = new List<IntersectResult>();
 

@@ -1,4 +1,3 @@
-using MdxScene.Shapes;
 using Microsoft.DirectX;
 
 namespace MdxScene.Cameras
@@ -24,23 +23,23 @@ namespace MdxScene.Cameras
             GetFov(out fovX, out fovY);
 
             Vector3 rotationAxis = GetRelativeYAxisDirection();
-            float rotationDegreeX = fovX / 2 * relativeDistanceX;
+            float rotationAngleX = fovX / 2 * relativeDistanceX;
             if (CameraCoordinateSystem.RightHanded == CoordinateSystem)
             {
-                rotationDegreeX *= -1;
+                rotationAngleX *= -1;
             }
 
-            Matrix xRotation = Matrix.RotationAxis(rotationAxis, rotationDegreeX);
+            Matrix xRotation = Matrix.RotationAxis(rotationAxis, rotationAngleX);
             Rotate(xRotation, CameraTransformationCenterPosition.CameraPosition);
 
             rotationAxis = GetRelativeXAxisDirection();
-            float rotationDegreeY = fovY / 2 * relativeDistanceY;
+            float rotationAngleY = fovY / 2 * relativeDistanceY;
             if (CameraCoordinateSystem.LeftHanded == CoordinateSystem)
             {
-                rotationDegreeY *= -1;
+                rotationAngleY *= -1;
             }
 
-            Matrix yRotation = Matrix.RotationAxis(rotationAxis, rotationDegreeY);
+            Matrix yRotation = Matrix.RotationAxis(rotationAxis, rotationAngleY);
             Rotate(yRotation, CameraTransformationCenterPosition.CameraPosition);
         }
 

@@ -42,7 +42,7 @@ namespace MdxScene.Cameras
             }
             else
             {
-            return Matrix.PerspectiveFovLH(this.FieldOfViewY, this.AspectRatio, this.ZNearPlane, this.ZFarPlane);
+                return Matrix.PerspectiveFovLH(this.FieldOfViewY, this.AspectRatio, this.ZNearPlane, this.ZFarPlane);
             }
         }
 
@@ -56,8 +56,8 @@ namespace MdxScene.Cameras
             // The scaling works on the tangent of the half angle, not the angle, so the visible
             // extent at a given depth scales linearly. For example, 45° with factor 2 gives tan
             // 22.5° ≈ 0.414 → 0.828, and the new angle is 2·atan(0.828) ≈ 79.3°.
-            double halfFovX = Math.Tan(this.FieldOfViewY / 2) * scalingFactorY;
-            this.FieldOfViewY = (float)(Math.Atan(halfFovX) * 2);
+            double tanHalfFovY = Math.Tan(this.FieldOfViewY / 2) * scalingFactorY;
+            this.FieldOfViewY = (float)(Math.Atan(tanHalfFovY) * 2);
             // Multiplying the aspect ratio by x/y makes the horizontal extent scale by
             // scalingFactorX. scalingFactorY must be nonzero here.
             this.AspectRatio *= scalingFactorX / scalingFactorY;

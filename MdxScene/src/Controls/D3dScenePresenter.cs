@@ -181,11 +181,11 @@ namespace MdxScene.Controls {
                 Point pos = e.D3dSurfaceMousePosition;
                 // The delta is taken from the previous event's position. The enter handler resets
                 // that position, so the first move after entering does not jump.
-                Vector movementVecto = pos - _lastSurfaceMousePosition;
+                Vector movementVector = pos - _lastSurfaceMousePosition;
                 // Deltas are expressed as a fraction of the surface size. For example, 80 px
                 // across an 800 px wide surface gives 0.1, whatever the resolution.
-                float relativeDeltaX = (float)(movementVecto.X / D3dSurfaceWidth);
-                float relativeDeltaY = (float)(movementVecto.Y / D3dSurfaceHeight);
+                float relativeDeltaX = (float)(movementVector.X / D3dSurfaceWidth);
+                float relativeDeltaY = (float)(movementVector.Y / D3dSurfaceHeight);
 
                 foreach (CameraOperation operation in operations) {
                     PerformOperation(operation, relativeDeltaX, relativeDeltaY);
@@ -195,8 +195,8 @@ namespace MdxScene.Controls {
                 // units.
                 if (_isInZoomToRegionMode && null != _regionIndicatorAdorner) {
 
-                    _regionIndicatorAdorner.RectangleWidth += movementVecto.X * (D3dRegionActualWidth / D3dSurfaceWidth);
-                    _regionIndicatorAdorner.RectangleHeight += movementVecto.Y * (D3dRegionActualHeight / D3dSurfaceHeight);
+                    _regionIndicatorAdorner.RectangleWidth += movementVector.X * (D3dRegionActualWidth / D3dSurfaceWidth);
+                    _regionIndicatorAdorner.RectangleHeight += movementVector.Y * (D3dRegionActualHeight / D3dSurfaceHeight);
                     _regionIndicatorAdorner.InvalidateVisual();
                 }
 
@@ -1350,16 +1350,16 @@ namespace MdxScene.Controls {
                 Rectangle rect = AdornedElement as Rectangle;
                 if (null == rect) return;
 
-                double deltaWidthHeightRatio = Math.Abs(actualRectangleWidth / rect.ActualWidth);
-                double deltaWidthActualHeightRatio = Math.Abs(actualRectangleHeight / rect.ActualHeight);
+                double widthRatio = Math.Abs(actualRectangleWidth / rect.ActualWidth);
+                double heightRatio = Math.Abs(actualRectangleHeight / rect.ActualHeight);
 
-                if (deltaWidthHeightRatio < deltaWidthActualHeightRatio) {
+                if (widthRatio < heightRatio) {
 
-                    actualRectangleHeight = actualRectangleHeight * (deltaWidthHeightRatio / deltaWidthActualHeightRatio);
+                    actualRectangleHeight = actualRectangleHeight * (widthRatio / heightRatio);
 
                 } else {
 
-                    actualRectangleWidth = actualRectangleWidth * (deltaWidthActualHeightRatio / deltaWidthHeightRatio);
+                    actualRectangleWidth = actualRectangleWidth * (heightRatio / widthRatio);
                 }
             }
         }
