@@ -61,12 +61,12 @@ namespace MdxScene
             return IsOutOfBoundingBox(boxMinimalValues.X, boxMinimalValues.Y, boxMinimalValues.Z, boxMaximalValues.X, boxMaximalValues.Y, boxMaximalValues.Z);
         }
 
-            /// <summary>
-            /// Separating axis test against an axis aligned box: out as soon as the two ranges do
-            /// not overlap on any one axis. Touching ranges count as inside, because the
-            /// comparisons are strict. For example, x range 2..5 against 5..9 is not out.
-            /// </summary>
-            public bool IsOutOfBoundingBox(float boxMinimalX, float boxMinimalY, float boxMinimalZ, float boxMaximalX, float boxMaximalY, float boxMaximalZ)
+        /// <summary>
+        /// Separating axis test against an axis aligned box: out as soon as the two ranges do
+        /// not overlap on any one axis. Touching ranges count as inside, because the
+        /// comparisons are strict. For example, x range 2..5 against 5..9 is not out.
+        /// </summary>
+        public bool IsOutOfBoundingBox(float boxMinimalX, float boxMinimalY, float boxMinimalZ, float boxMaximalX, float boxMaximalY, float boxMaximalZ)
         {
             float minimalX = GetMinimalX();
             float minimalY = GetMinimalY();

@@ -295,7 +295,7 @@ namespace MdxScene.Cameras
         /// <summary>
         /// A null device is ignored rather than rejected.
         /// </summary>
-        public virtual void Render(Microsoft.DirectX.Direct3D.Device d3dDevice)
+        public virtual void Render(Device d3dDevice)
         {
             if (null == d3dDevice)
             {

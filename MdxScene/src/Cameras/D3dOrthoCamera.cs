@@ -65,7 +65,7 @@ namespace MdxScene.Cameras
 
         #endregion
 
-        #region Camera Transoformation
+        #region Camera Transformation
 
         /// <summary>
         /// Factors multiply the current size: 0.5 halves the visible area on that axis, so objects

@@ -1,4 +1,4 @@
-using MdxScene.Shapes;
+using Microsoft.DirectX;
 
 namespace MdxScene.Cameras
 {
@@ -14,17 +14,17 @@ namespace MdxScene.Cameras
         /// </summary>
         public override void RelativeXyMove(float relativeDistanceX, float relativeDistanceY)
         {
-            Microsoft.DirectX.Vector3 moveDistance = new Microsoft.DirectX.Vector3(relativeDistanceX, relativeDistanceY, 0f);
-            Microsoft.DirectX.Matrix projectionMatrix = Microsoft.DirectX.Matrix.Invert(ProjectionMatrix);
-            moveDistance.TransformNormal(projectionMatrix);
+            Vector3 moveDistance = new Vector3(relativeDistanceX, relativeDistanceY, 0f);
+            Matrix inverseProjectionMatrix = Matrix.Invert(ProjectionMatrix);
+            moveDistance.TransformNormal(inverseProjectionMatrix);
 
-            Microsoft.DirectX.Vector3 xAxisDirection = GetRelativeXAxisDirection();
+            Vector3 xAxisDirection = GetRelativeXAxisDirection();
             xAxisDirection.Multiply(moveDistance.X);
 
-            Microsoft.DirectX.Vector3 yAxisDirection = GetRelativeYAxisDirection();
+            Vector3 yAxisDirection = GetRelativeYAxisDirection();
             yAxisDirection.Multiply(moveDistance.Y);
 
-            Microsoft.DirectX.Matrix moveTransformation = Microsoft.DirectX.Matrix.Translation(xAxisDirection) * Microsoft.DirectX.Matrix.Translation(yAxisDirection);
+            Matrix moveTransformation = Matrix.Translation(xAxisDirection) * Matrix.Translation(yAxisDirection);
             TransformPosition(moveTransformation);
             TransformTarget(moveTransformation);
         }

@@ -97,7 +97,7 @@ namespace MdxScene.Cameras
 
         #endregion
 
-        #region Camera Transoformation
+        #region Camera Transformation
 
         /// <summary>
         /// Scales about the region's own centre, so an off-centre region keeps its centre. Example:

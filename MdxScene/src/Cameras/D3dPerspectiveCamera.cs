@@ -71,7 +71,7 @@ namespace MdxScene.Cameras
 
         #endregion
 
-        #region Camera Transoformation
+        #region Camera Transformation
 
         /// <summary>
         /// Scales the near-plane size, which narrows or widens the field of view rather than moving
