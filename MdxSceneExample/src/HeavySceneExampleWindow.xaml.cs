@@ -7,6 +7,7 @@ using System.Windows.Input;
 using MdxScene.Lights;
 using MdxScene.Shapes;
 using MdxWpfInteroperability;
+using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using System;
 using System.Threading.Tasks;
@@ -109,7 +110,7 @@ namespace MdxScene.Example
             _scene.Camera.ZFarPlane = 60000f;
             // The event is raised from the render path, so the text block is updated through the
             // dispatcher with a two-second timeout.
-            _scene.SceneRenderd += (renderedStars) => Dispatcher.Invoke(new ThreadStart(() =>
+            _scene.SceneRendered += (renderedStars) => Dispatcher.Invoke(new ThreadStart(() =>
                 {
                     txtRenderedStars.Text = renderedStars.ToString();
                 }),
@@ -274,15 +275,15 @@ namespace MdxScene.Example
 
             base.Render(d3dDevice);
 
-            if (SceneRenderd != null)
+            if (SceneRendered != null)
             {
                 // The handler runs on the render path and gets the count accumulated during this
                 // pass.
-                SceneRenderd(DemoContext.RenderedStars);
+                SceneRendered(DemoContext.RenderedStars);
             }
         }
 
-        public event Action<int> SceneRenderd;
+        public event Action<int> SceneRendered;
     }
 
     /// <summary>
@@ -405,7 +406,7 @@ namespace MdxScene.Example
             _composedStar.AddPointIntersections(d3dDevice, surfaceX, surfaceY, targetIntersectionsList);
         }
 
-        public override void AddRayIntersections(Microsoft.DirectX.Vector3 rayOrigin, Microsoft.DirectX.Vector3 rayDirection, List<IntersectResult> targetIntersectionsList)
+        public override void AddRayIntersections(Vector3 rayOrigin, Vector3 rayDirection, List<IntersectResult> targetIntersectionsList)
         {
             _composedStar.IsHitTestVisible = IsHitTestVisible;
             _composedStar.AddRayIntersections(rayOrigin, rayDirection, targetIntersectionsList);
@@ -435,22 +436,22 @@ namespace MdxScene.Example
             {
                 if (_pyramidVertices != null) return;
 
-                var head = new Microsoft.DirectX.Vector3(0, 0.5f, 0);
-                var leftFront = new Microsoft.DirectX.Vector3(-0.5f, -0.5f, 0.5f);
-                var rightFront = new Microsoft.DirectX.Vector3(0.5f, -0.5f, 0.5f);
-                var leftBack = new Microsoft.DirectX.Vector3(-0.5f, -0.5f, -0.5f);
-                var rightBack = new Microsoft.DirectX.Vector3(0.5f, -0.5f, -0.5f);
+                var head = new Vector3(0, 0.5f, 0);
+                var leftFront = new Vector3(-0.5f, -0.5f, 0.5f);
+                var rightFront = new Vector3(0.5f, -0.5f, 0.5f);
+                var leftBack = new Vector3(-0.5f, -0.5f, -0.5f);
+                var rightBack = new Vector3(0.5f, -0.5f, -0.5f);
 
                 // This is the side normal for a face rising 1 over a half-width of 0.5, (0, 1,
                 // 2)/√5, whose components are √0.2 and √0.8.
-                var normalX = (float) Math.Sqrt(0.2);
-                var normalZ = (float) Math.Sqrt(0.8);
+                var normalY = (float) Math.Sqrt(0.2);
+                var normalHorizontal = (float) Math.Sqrt(0.8);
 
-                var normalFront = new Microsoft.DirectX.Vector3(0, normalX, normalZ);
-                var normalBack = new Microsoft.DirectX.Vector3(0, normalX, -normalZ);
-                var normalLeft = new Microsoft.DirectX.Vector3(-normalZ, normalX, 0);
-                var normalRight = new Microsoft.DirectX.Vector3(normalZ, normalX, 0);
-                var normalButton = new Microsoft.DirectX.Vector3(0, -1, 0);
+                var normalFront = new Vector3(0, normalY, normalHorizontal);
+                var normalBack = new Vector3(0, normalY, -normalHorizontal);
+                var normalLeft = new Vector3(-normalHorizontal, normalY, 0);
+                var normalRight = new Vector3(normalHorizontal, normalY, 0);
+                var normalBottom = new Vector3(0, -1, 0);
 
                 var verticesArray = new CustomVertex.PositionNormal[_verticesNumber];
                 // Front
@@ -461,8 +462,8 @@ namespace MdxScene.Example
                 SetPositionNormalTriangle(verticesArray, 6, rightBack, head, rightFront, normalRight);
                 // Back
                 SetPositionNormalTriangle(verticesArray, 9, leftBack, head, rightBack, normalBack);
-                // Button
-                SetPositionNormalRectangle(verticesArray, 12, rightFront, leftFront, leftBack, rightBack, normalButton);
+                // Bottom
+                SetPositionNormalRectangle(verticesArray, 12, rightFront, leftFront, leftBack, rightBack, normalBottom);
 
                 _pyramidVertices = verticesArray;
             }
@@ -472,8 +473,7 @@ namespace MdxScene.Example
         {
             if (_pyramidVertices == null) return;
 
-            // The cast uses the value 18 as the vertex-format flags.
-            d3dDevice.VertexFormat = (VertexFormats) _verticesNumber;
+            d3dDevice.VertexFormat = VertexFormats.Position | VertexFormats.Normal;
             d3dDevice.DrawUserPrimitives(PrimitiveType.TriangleList, _trianglesNumber, _pyramidVertices);
         }
 
@@ -503,8 +503,8 @@ namespace MdxScene.Example
             return _pyramidTriangles;
         }
 
-        private void SetPositionNormalTriangle(CustomVertex.PositionNormal[] verticesArray, int startIndex, Microsoft.DirectX.Vector3 firstPosition, Microsoft.DirectX.Vector3 secondPosition,
-                                               Microsoft.DirectX.Vector3 thirdPosition, Microsoft.DirectX.Vector3 normal)
+        private void SetPositionNormalTriangle(CustomVertex.PositionNormal[] verticesArray, int startIndex, Vector3 firstPosition, Vector3 secondPosition,
+                                               Vector3 thirdPosition, Vector3 normal)
         {
             verticesArray[startIndex].Position = firstPosition;
             verticesArray[startIndex].Normal = normal;
@@ -514,8 +514,8 @@ namespace MdxScene.Example
             verticesArray[startIndex + 2].Normal = normal;
         }
 
-        private void SetPositionNormalRectangle(CustomVertex.PositionNormal[] verticesArray, int startIndex, Microsoft.DirectX.Vector3 firstPosition, Microsoft.DirectX.Vector3 secondPosition,
-                                                Microsoft.DirectX.Vector3 thirdPosition, Microsoft.DirectX.Vector3 fourthPosition, Microsoft.DirectX.Vector3 normal)
+        private void SetPositionNormalRectangle(CustomVertex.PositionNormal[] verticesArray, int startIndex, Vector3 firstPosition, Vector3 secondPosition,
+                                                Vector3 thirdPosition, Vector3 fourthPosition, Vector3 normal)
         {
             SetPositionNormalTriangle(verticesArray, startIndex, firstPosition, secondPosition, thirdPosition, normal);
             // The quad is split into two triangles that share the first and third corners. This
@@ -560,12 +560,12 @@ namespace MdxScene.Example
         }
 
         // We override this method to define the position as that of the shape that MarkBox must be around
-        public override Microsoft.DirectX.Matrix GetActualWorldMatrix()
+        public override Matrix GetActualWorldMatrix()
         {
             if (null == MarkedShape) return base.GetActualWorldMatrix();
             // The box is scaled by 1.1 before the marked shape's own transform, so it sits 10%
             // larger around that shape.
-            return Microsoft.DirectX.Matrix.Scaling(1.1f, 1.1f, 1.1f) * MarkedShape.GetActualWorldMatrix();
+            return Matrix.Scaling(1.1f, 1.1f, 1.1f) * MarkedShape.GetActualWorldMatrix();
         }
 
         // We override this method to draw as semitransparent to see the box although it may be closer to the camera than object it wraps
